@@ -587,7 +587,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         objResponse.Close();
                     }
 
-                    if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["EDIS_REDIRECTION_URL"]))
+                    if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["EDIS_REDIRECTION_URL"]) && (sProductCode == "MOBILE API" || sProductCode == "WEB API"))
                     {
                         strPath = ConfigurationManager.AppSettings["EDIS_REDIRECTION_URL"];
                         ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS_REDIRECTION_URL: " + strPath);
