@@ -9,6 +9,7 @@ dotnet build src -c Release -nologo -v q
 
 pkill -f fastcgi-mono-server4 || true
 nginx -s stop -c /tmp/edis-nginx.conf 2>/dev/null || true
+while pgrep -f fastcgi-mono-server4 > /dev/null || [ -e /tmp/edis-nginx.pid ]; do sleep 0.5; done
 cat > /tmp/edis-nginx.conf <<CONF
 pid /tmp/edis-nginx.pid;
 error_log /tmp/edis-nginx.log;
