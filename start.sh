@@ -7,9 +7,13 @@ service mariadb start
 mysql < db/schema.sql
 dotnet build src -c Release -nologo -v q
 
+# Stops what an earlier start left running; a pid file may outlive its nginx.
 pkill -f fastcgi-mono-server4 || true
-nginx -s stop -c /tmp/edis-nginx.conf 2>/dev/null || true
-while pgrep -f fastcgi-mono-server4 > /dev/null || [ -e /tmp/edis-nginx.pid ]; do sleep 0.5; done
+pkill -F /tmp/edis-nginx.pid nginx 2>/dev/null || true
+for i in $(seq 30); do
+    pgrep -f fastcgi-mono-server4 > /dev/null || pgrep -F /tmp/edis-nginx.pid nginx > /dev/null 2>&1 || break
+    sleep 0.5
+done
 cat > /tmp/edis-nginx.conf <<CONF
 pid /tmp/edis-nginx.pid;
 error_log /tmp/edis-nginx.log;
