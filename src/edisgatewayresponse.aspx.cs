@@ -82,7 +82,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                             objErs.BrokerOrdrNo = Convert.ToString(nvcResp["requestReference"]);//NSDL and CDSL both
                         }
                         objErs.Status = "Failure";
-                        strMessage = "Your eDIS Request with internal Reference number : " + objErs.RefNum + " is failed.";
+                        strMessage = "Your eDIS Request with internal Reference number : " + HttpUtility.HtmlEncode(objErs.RefNum) + " is failed.";
                     }
                     else if (objErs.Depository == Constants.C_S_CDSL)
                     {
@@ -169,7 +169,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                             objErs.BlkQty = strOrdrRespDtls.blkQuantity;
                             objErs.TransRefNum = strOrdrRespDtls.transactionRefNo;
                             objErs.Status = "Success";
-                            strMessage = "Your eDIS Request for Quantity : " + objErs.BlkQty + " is <b><span class=\"green-text\"> Successful </span> </b> with Internal Reference number: <b>" + objErs.RefNum + "</b> and  <br> eDIS Reference number: <b>" + objErs.TransRefNum + "</b>.";
+                            strMessage = "Your eDIS Request for Quantity : " + HttpUtility.HtmlEncode(objErs.BlkQty) + " is <b><span class=\"green-text\"> Successful </span> </b> with Internal Reference number: <b>" + HttpUtility.HtmlEncode(objErs.RefNum) + "</b> and  <br> eDIS Reference number: <b>" + HttpUtility.HtmlEncode(objErs.TransRefNum) + "</b>.";
                         }
                         else
                         {
@@ -182,7 +182,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                             objErs.Remark = recordResDtls.error == null ? recordResDtls.description : recordResDtls.error;
 
                             objErs.Status = "Failure";
-                            strMessage = "Your eDIS Request with <br> Internal Reference number: <b>" + objErs.RefNum + "</b> is <b><span class=\"red-text\" > Failed </span></b>";
+                            strMessage = "Your eDIS Request with <br> Internal Reference number: <b>" + HttpUtility.HtmlEncode(objErs.RefNum) + "</b> is <b><span class=\"red-text\" > Failed </span></b>";
                         }
                     }
                     else
@@ -237,7 +237,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         else
                             errDesc = objErs.Remark;
 
-                        strMessage = strMessage + "<br> due to <b>" + errDesc + "</b>";
+                        strMessage = strMessage + "<br> due to <b>" + HttpUtility.HtmlEncode(errDesc) + "</b>";
                     }
 
                     if (!string.IsNullOrWhiteSpace(strxmldata) && ds != null && ds.Tables.Count > 0 && ds.Tables[0].Rows.Count > 0)
@@ -275,20 +275,23 @@ public partial class EDISGatewayResponse : FT.BasePageUI
 
                     EDISAPIResposne sEDISAPIRespss = new EDISAPIResposne();
                     string strProductCode = string.Empty;
-                    if (objErs.Depository == Constants.C_S_NSDL && strEDISRefNo != "" && strEDISRefNo != null)
+                    lock (dceDISAPIResponse)
                     {
-                        if (dceDISAPIResponse.ContainsKey(strEDISRefNo))
+                        if (objErs.Depository == Constants.C_S_NSDL && strEDISRefNo != "" && strEDISRefNo != null)
                         {
-                            sEDISAPIRespss = dceDISAPIResponse[strEDISRefNo];
-                            dceDISAPIResponse.Remove(strEDISRefNo);
+                            if (dceDISAPIResponse.ContainsKey(strEDISRefNo))
+                            {
+                                sEDISAPIRespss = dceDISAPIResponse[strEDISRefNo];
+                                dceDISAPIResponse.Remove(strEDISRefNo);
+                            }
                         }
-                    }
-                    else if (objErs.Depository == Constants.C_S_CDSL && objErs.BrokerOrdrNo != "" && objErs.BrokerOrdrNo != null)
-                    {
-                        if (dceDISAPIResponse.ContainsKey(objErs.BrokerOrdrNo))
+                        else if (objErs.Depository == Constants.C_S_CDSL && objErs.BrokerOrdrNo != "" && objErs.BrokerOrdrNo != null)
                         {
-                            sEDISAPIRespss = dceDISAPIResponse[objErs.BrokerOrdrNo];
-                            dceDISAPIResponse.Remove(objErs.BrokerOrdrNo);
+                            if (dceDISAPIResponse.ContainsKey(objErs.BrokerOrdrNo))
+                            {
+                                sEDISAPIRespss = dceDISAPIResponse[objErs.BrokerOrdrNo];
+                                dceDISAPIResponse.Remove(objErs.BrokerOrdrNo);
+                            }
                         }
                     }
 
@@ -463,18 +466,21 @@ public partial class EDISGatewayResponse : FT.BasePageUI
 
             EDISAPIResposne sEDISAPIRespss = new EDISAPIResposne();
             string strProductCode = string.Empty;
-            if (objErs.Depository == Constants.C_S_NSDL && strEDISRefNo != "" && strEDISRefNo != null)
+            lock (dceDISAPIResponse)
             {
-                if (dceDISAPIResponse.ContainsKey(strEDISRefNo))
+                if (objErs.Depository == Constants.C_S_NSDL && strEDISRefNo != "" && strEDISRefNo != null)
                 {
-                    sEDISAPIRespss = dceDISAPIResponse[strEDISRefNo];
-                    dceDISAPIResponse.Remove(strEDISRefNo);
+                    if (dceDISAPIResponse.ContainsKey(strEDISRefNo))
+                    {
+                        sEDISAPIRespss = dceDISAPIResponse[strEDISRefNo];
+                        dceDISAPIResponse.Remove(strEDISRefNo);
+                    }
                 }
-            }
-            else if (objErs.Depository == Constants.C_S_CDSL && objErs.BrokerOrdrNo != "" && objErs.BrokerOrdrNo != null && dceDISAPIResponse.ContainsKey(objErs.BrokerOrdrNo))
-            {
-                sEDISAPIRespss = dceDISAPIResponse[objErs.BrokerOrdrNo];
-                dceDISAPIResponse.Remove(objErs.BrokerOrdrNo);
+                else if (objErs.Depository == Constants.C_S_CDSL && objErs.BrokerOrdrNo != "" && objErs.BrokerOrdrNo != null && dceDISAPIResponse.ContainsKey(objErs.BrokerOrdrNo))
+                {
+                    sEDISAPIRespss = dceDISAPIResponse[objErs.BrokerOrdrNo];
+                    dceDISAPIResponse.Remove(objErs.BrokerOrdrNo);
+                }
             }
 
             if (sEDISAPIRespss != null)
@@ -553,7 +559,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         strPath = ConfigurationManager.AppSettings["EDIS_POST_RESPONSE_URL"];
                         ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS_POST_RESPONSE_URL: " + strPath);
                         HttpWebRequest objRequest_ = null;
-                        ServicePointManager.ServerCertificateValidationCallback += new RemoteCertificateValidationCallback(customXertificateValidation);
+                        ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customXertificateValidation);
                         ServicePointManager.Expect100Continue = true;
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         ServicePointManager.DefaultConnectionLimit = 9999;
@@ -568,23 +574,27 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         objRequest_.ContentLength = byteData.Length;
                         objRequest_.AllowAutoRedirect = true;
                         objRequest_.KeepAlive = true;
-                        Stream postStream = objRequest_.GetRequestStream();
-                        postStream.Write(byteData, 0, (int)byteData.Length);
-                        postStream.Close();
-                        HttpWebResponse objResponse = (HttpWebResponse)objRequest_.GetResponse();
-                        BinaryReader sReader = new BinaryReader(objResponse.GetResponseStream());
-                        byte[] buff;
-                        string sHeader = "";
-                        while (true)
+                        using (Stream postStream = objRequest_.GetRequestStream())
                         {
-                            buff = sReader.ReadBytes(4096);
-                            if (buff.Length == 0) break;
-
-                            sHeader += Encoding.ASCII.GetString(buff);
-                            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS Webhook response: " + Convert.ToString(sHeader));
+                            postStream.Write(byteData, 0, (int)byteData.Length);
+                            postStream.Close();
                         }
-                        sReader.Close();
-                        objResponse.Close();
+                        using (HttpWebResponse objResponse = (HttpWebResponse)objRequest_.GetResponse())
+                        using (BinaryReader sReader = new BinaryReader(objResponse.GetResponseStream()))
+                        {
+                            byte[] buff;
+                            string sHeader = "";
+                            while (true)
+                            {
+                                buff = sReader.ReadBytes(4096);
+                                if (buff.Length == 0) break;
+
+                                sHeader += Encoding.ASCII.GetString(buff);
+                                ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS Webhook response: " + Convert.ToString(sHeader));
+                            }
+                            sReader.Close();
+                            objResponse.Close();
+                        }
                     }
 
                     if (!string.IsNullOrWhiteSpace(ConfigurationManager.AppSettings["EDIS_REDIRECTION_URL"]) && (sProductCode == "MOBILE API" || sProductCode == "WEB API"))

@@ -59,8 +59,8 @@ public class EDISGatewayResponseTests : IClassFixture<SiteFixture>
         Assert.Contains("<b>" + strRefNo + "</b> is <b><span class=\"red-text\" > Failed </span></b><br> due to <b>Client rejected the request</b>", strPage);
         Assert.Equal("01", SiteFixture.Sql("SELECT sStatusCode FROM tbl_EDISResponse WHERE sEDISRefNo = @p0", strRefNo));
 
-        strPage = NsdlAnswer(strRefNo, "\"status\":\"02\",\"description\":\"Session timed out\"");
-        Assert.Contains("due to <b>Session timed out</b>", strPage);
+        strPage = NsdlAnswer(strRefNo, "\"status\":\"02\",\"description\":\"Free quantity < blocked quantity\"");
+        Assert.Contains("due to <b>Free quantity &lt; blocked quantity</b>", strPage);
         Assert.Null(SiteFixture.ApprovedQty("UF1" + SiteFixture.Run, "INE002A01018"));
     }
 
