@@ -43,8 +43,8 @@ public partial class EDISGatewayResponse : FT.BasePageUI
             ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS Response ", " Start ");
             if (!IsPostBack)
             {
-                string x = Convert.ToString(Request.QueryString);
-                ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS Response data= ", x);
+                string strQueryString = Convert.ToString(Request.QueryString);
+                ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS Response data= ", strQueryString);
                 NameValueCollection nvcResp = new NameValueCollection();
                 EDISReqResp objErs = new EDISReqResp();
                 if (Request.Form != null && Request.Form.Keys.Count > 0)
@@ -160,14 +160,14 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         if (nvcResp.AllKeys.Length >= 7 && strStatus.ToUpper() == "Success".ToUpper())
                         {
                             dynamic recordResDtls = JsonConvert.DeserializeObject(nvcResp["orderRespDtls"]);
-                            var strOrdrRespDtls = recordResDtls.ordrRespDtls;
-                            strOrdrRespDtls.ReqefNo = nvcResp["orderRespDtls"];
+                            var objOrdrRespDtls = recordResDtls.ordrRespDtls;
+                            objOrdrRespDtls.ReqefNo = nvcResp["orderRespDtls"];
                             objErs.RefNum = Convert.ToString(nvcResp["requestReference"]);
-                            objErs.dpId = strOrdrRespDtls.dpId;
-                            objErs.clientId = strOrdrRespDtls.clientId;
-                            objErs.isin = strOrdrRespDtls.isin;
-                            objErs.BlkQty = strOrdrRespDtls.blkQuantity;
-                            objErs.TransRefNum = strOrdrRespDtls.transactionRefNo;
+                            objErs.dpId = objOrdrRespDtls.dpId;
+                            objErs.clientId = objOrdrRespDtls.clientId;
+                            objErs.isin = objOrdrRespDtls.isin;
+                            objErs.BlkQty = objOrdrRespDtls.blkQuantity;
+                            objErs.TransRefNum = objOrdrRespDtls.transactionRefNo;
                             objErs.Status = "Success";
                             strMessage = "Your eDIS Request for Quantity : " + HttpUtility.HtmlEncode(objErs.BlkQty) + " is <b><span class=\"green-text\"> Successful </span> </b> with Internal Reference number: <b>" + HttpUtility.HtmlEncode(objErs.RefNum) + "</b> and  <br> eDIS Reference number: <b>" + HttpUtility.HtmlEncode(objErs.TransRefNum) + "</b>.";
                         }
@@ -273,7 +273,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         objErs.ScripDetails = JsonConvert.SerializeObject(ds.Tables[0]);
                     }
 
-                    EDISAPIResposne sEDISAPIRespss = new EDISAPIResposne();
+                    EDISAPIResposne objEDISAPIResp = new EDISAPIResposne();
                     string strProductCode = string.Empty;
                     lock (dceDISAPIResponse)
                     {
@@ -281,7 +281,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         {
                             if (dceDISAPIResponse.ContainsKey(strEDISRefNo))
                             {
-                                sEDISAPIRespss = dceDISAPIResponse[strEDISRefNo];
+                                objEDISAPIResp = dceDISAPIResponse[strEDISRefNo];
                                 dceDISAPIResponse.Remove(strEDISRefNo);
                             }
                         }
@@ -289,13 +289,13 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         {
                             if (dceDISAPIResponse.ContainsKey(objErs.BrokerOrdrNo))
                             {
-                                sEDISAPIRespss = dceDISAPIResponse[objErs.BrokerOrdrNo];
+                                objEDISAPIResp = dceDISAPIResponse[objErs.BrokerOrdrNo];
                                 dceDISAPIResponse.Remove(objErs.BrokerOrdrNo);
                             }
                         }
                     }
 
-                    if (sEDISAPIRespss != null)
+                    if (objEDISAPIResp != null)
                     {
                         if (objErs.UserId == null || objErs.GroupId == null || objErs.ReqId == null)
                         {
@@ -464,7 +464,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                 objErs.ScripDetails = JsonConvert.SerializeObject(ds.Tables[0]);
             }
 
-            EDISAPIResposne sEDISAPIRespss = new EDISAPIResposne();
+            EDISAPIResposne objEDISAPIResp = new EDISAPIResposne();
             string strProductCode = string.Empty;
             lock (dceDISAPIResponse)
             {
@@ -472,18 +472,18 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                 {
                     if (dceDISAPIResponse.ContainsKey(strEDISRefNo))
                     {
-                        sEDISAPIRespss = dceDISAPIResponse[strEDISRefNo];
+                        objEDISAPIResp = dceDISAPIResponse[strEDISRefNo];
                         dceDISAPIResponse.Remove(strEDISRefNo);
                     }
                 }
                 else if (objErs.Depository == Constants.C_S_CDSL && objErs.BrokerOrdrNo != "" && objErs.BrokerOrdrNo != null && dceDISAPIResponse.ContainsKey(objErs.BrokerOrdrNo))
                 {
-                    sEDISAPIRespss = dceDISAPIResponse[objErs.BrokerOrdrNo];
+                    objEDISAPIResp = dceDISAPIResponse[objErs.BrokerOrdrNo];
                     dceDISAPIResponse.Remove(objErs.BrokerOrdrNo);
                 }
             }
 
-            if (sEDISAPIRespss != null)
+            if (objEDISAPIResp != null)
             {
                 if (objErs.UserId == null || objErs.GroupId == null || objErs.ReqId == null)
                 {
@@ -558,28 +558,28 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                     {
                         strPath = ConfigurationManager.AppSettings["EDIS_POST_RESPONSE_URL"];
                         ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS_POST_RESPONSE_URL: " + strPath);
-                        HttpWebRequest objRequest_ = null;
-                        ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customXertificateValidation);
+                        HttpWebRequest objRequest = null;
+                        ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(customCertificateValidation);
                         ServicePointManager.Expect100Continue = true;
                         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
                         ServicePointManager.DefaultConnectionLimit = 9999;
-                        objRequest_ = (HttpWebRequest)WebRequest.Create(strPath);
-                        objRequest_.Method = "POST";
-                        objRequest_.ContentType = "application/x-www-form-urlencoded";
-                        objRequest_.Accept = "*/*";
-                        objRequest_.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; SV1; CK={CVxk71YSfgiE6+6P6ftT7lWzblrdvMbRqavYf/6OcMIH8wfE6iK7TNkcwFAsxeChX7qRAlQhvPWso3KI6Jthvnvls9scl+OnAEhsgv+tuvs=}; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
+                        objRequest = (HttpWebRequest)WebRequest.Create(strPath);
+                        objRequest.Method = "POST";
+                        objRequest.ContentType = "application/x-www-form-urlencoded";
+                        objRequest.Accept = "*/*";
+                        objRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; SV1; CK={CVxk71YSfgiE6+6P6ftT7lWzblrdvMbRqavYf/6OcMIH8wfE6iK7TNkcwFAsxeChX7qRAlQhvPWso3KI6Jthvnvls9scl+OnAEhsgv+tuvs=}; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
                         string postData = "Response=" + JsonConvert.SerializeObject(objEDISPostResponse);
                         ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "postData: " + postData.ToString());
                         byte[] byteData = UTF8Encoding.UTF8.GetBytes(postData.ToString());
-                        objRequest_.ContentLength = byteData.Length;
-                        objRequest_.AllowAutoRedirect = true;
-                        objRequest_.KeepAlive = true;
-                        using (Stream postStream = objRequest_.GetRequestStream())
+                        objRequest.ContentLength = byteData.Length;
+                        objRequest.AllowAutoRedirect = true;
+                        objRequest.KeepAlive = true;
+                        using (Stream postStream = objRequest.GetRequestStream())
                         {
                             postStream.Write(byteData, 0, (int)byteData.Length);
                             postStream.Close();
                         }
-                        using (HttpWebResponse objResponse = (HttpWebResponse)objRequest_.GetResponse())
+                        using (HttpWebResponse objResponse = (HttpWebResponse)objRequest.GetResponse())
                         using (BinaryReader sReader = new BinaryReader(objResponse.GetResponseStream()))
                         {
                             byte[] buff;
@@ -627,7 +627,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
        
     }
 
-    private bool customXertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+    private bool customCertificateValidation(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
     {
         // If the certificate is a valid, signed certificate, return true.
         return error == SslPolicyErrors.None;
