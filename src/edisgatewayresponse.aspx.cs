@@ -88,7 +88,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                     {
                         objErs.RefNum = nvcResp["ReqId"];
                         objErs.BrokerOrdrNo = nvcResp["ReqId"];
-                        ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS CDSL Encrypted Transaction Response Data: ", nvcResp["transDtls"].ToString());
+                        ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS CDSL Encrypted Transaction Response Data: ", nvcResp["transDtls"]);
 
                         string strEncyptionKey = FT.GenericBL.ConfigManager.EDIS_CDSL_ENCRDECR_KEY;
                         try
@@ -110,10 +110,10 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         }
                         catch (Exception ex)
                         {
-                            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS Response Exception while trying to fetch CDSL Encryption key for ReqId: " + objErs.RefNum + ", continue with default encryption key: ", ex.Message.ToString());
+                            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS Response Exception while trying to fetch CDSL Encryption key for ReqId: " + objErs.RefNum + ", continue with default encryption key: ", ex.Message);
                         }
 
-                        transdata = GenericMethods.AESDecryptData(nvcResp["transDtls"].ToString(), strEncyptionKey);// Encryption key as required by the dpId in the request message
+                        transdata = GenericMethods.AESDecryptData(nvcResp["transDtls"], strEncyptionKey);// Encryption key as required by the dpId in the request message
 
                         if (transdata != "")
                         {
@@ -204,7 +204,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                     string errDesc = string.Empty;
                     if (objErs.Status.ToUpper() == "Success".ToUpper())
                     {
-                        ds = dbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", objErs.RefNum, objErs.dpId, objErs.clientId, objErs.isin, objErs.BrokerOrdrNo, Convert.ToInt32(objErs.BlkQty), objErs.TransRefNum, transdata.ToString(), objErs.Status, "", "", "", strEDISRefNo, strxmldata, objErs.Depository);
+                        ds = dbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", objErs.RefNum, objErs.dpId, objErs.clientId, objErs.isin, objErs.BrokerOrdrNo, Convert.ToInt32(objErs.BlkQty), objErs.TransRefNum, transdata, objErs.Status, "", "", "", strEDISRefNo, strxmldata, objErs.Depository);
 
                         if (ds != null && ds.Tables.Count > 1 && ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows.Count > 0)
                             GenericMethods.UpdateEDISApprovedQuantity(ds.Tables[0], ds.Tables[1]);
@@ -227,7 +227,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                     }
                     else
                     {
-                        ds = dbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", objErs.RefNum, objErs.dpId, objErs.clientId, objErs.isin, objErs.BrokerOrdrNo, 0, objErs.TransRefNum, transdata.ToString(), objErs.Status, "", objErs.StatusCode, objErs.Remark, strEDISRefNo, strxmldata, objErs.Depository);
+                        ds = dbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", objErs.RefNum, objErs.dpId, objErs.clientId, objErs.isin, objErs.BrokerOrdrNo, 0, objErs.TransRefNum, transdata, objErs.Status, "", objErs.StatusCode, objErs.Remark, strEDISRefNo, strxmldata, objErs.Depository);
 
                         if (objErs.Depository == Constants.C_S_CDSL && objErs.StatusCode != "")
                         {
@@ -336,7 +336,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
             objErs.Status = "Failure";
             strMessage = objErs.Remark = "Your EDIS request is failed due to some error, Kindly contact the Administrator";
             hdfldresponse.Value = JsonConvert.SerializeObject(objErs);
-            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS Response Exceeption: ", ex.Message.ToString());
+            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "EDIS Response Exceeption: ", ex.Message);
         }
     }
 
@@ -372,7 +372,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                 }
                 catch (Exception ex)
                 {
-                    ErrorLog.WriteLog("EDISGatewayResponse.aspx", "Exception while trying to fetch CDSL Encryption key for ReqId: " + objErs.RefNum + ", continue with default encryption key: ", ex.Message.ToString());
+                    ErrorLog.WriteLog("EDISGatewayResponse.aspx", "Exception while trying to fetch CDSL Encryption key for ReqId: " + objErs.RefNum + ", continue with default encryption key: ", ex.Message);
                 }
 
 
@@ -412,14 +412,14 @@ public partial class EDISGatewayResponse : FT.BasePageUI
             string errDesc = string.Empty;
             if (objErs.Status.ToUpper() == "Success".ToUpper())
             {
-                ds = dbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", objErs.RefNum, objErs.dpId, objErs.clientId, objErs.isin, objErs.BrokerOrdrNo, Convert.ToInt32(objErs.BlkQty), objErs.TransRefNum, transdata.ToString(), objErs.Status, "", "", "", strEDISRefNo, strxmldata, objErs.Depository);
+                ds = dbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", objErs.RefNum, objErs.dpId, objErs.clientId, objErs.isin, objErs.BrokerOrdrNo, Convert.ToInt32(objErs.BlkQty), objErs.TransRefNum, transdata, objErs.Status, "", "", "", strEDISRefNo, strxmldata, objErs.Depository);
 
                 if (ds != null && ds.Tables.Count > 1 && ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows.Count > 0)
                     GenericMethods.UpdateEDISApprovedQuantity(ds.Tables[0], ds.Tables[1], true);
             }
             else
             {
-                ds = dbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", objErs.RefNum, objErs.dpId, objErs.clientId, objErs.isin, objErs.BrokerOrdrNo, 0, objErs.TransRefNum, transdata.ToString(), objErs.Status, "", objErs.StatusCode, objErs.Remark, strEDISRefNo, strxmldata, objErs.Depository);
+                ds = dbWebAdmin.ExecuteDataSet("stp_WAInsertAndUpdateEDISResp", "Add", objErs.RefNum, objErs.dpId, objErs.clientId, objErs.isin, objErs.BrokerOrdrNo, 0, objErs.TransRefNum, transdata, objErs.Status, "", objErs.StatusCode, objErs.Remark, strEDISRefNo, strxmldata, objErs.Depository);
 
                 if (objErs.Depository == Constants.C_S_CDSL && objErs.StatusCode != "")
                 {
@@ -518,7 +518,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
             objErs.Status = "Failure";
             strMessage = objErs.Remark = "Your EDIS Cancellation request is failed due to some error, Kindly contact the Administrator";
             hdfldresponse.Value = JsonConvert.SerializeObject(objErs);
-            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "ProcessRevokeResponse", "EDIS Revoke Response Exceeption: " + ex.Message.ToString());
+            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "ProcessRevokeResponse", "EDIS Revoke Response Exceeption: " + ex.Message);
         }
     }
 
@@ -569,14 +569,14 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         objRequest.Accept = "*/*";
                         objRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 6.0; Windows NT 5.2; SV1; CK={CVxk71YSfgiE6+6P6ftT7lWzblrdvMbRqavYf/6OcMIH8wfE6iK7TNkcwFAsxeChX7qRAlQhvPWso3KI6Jthvnvls9scl+OnAEhsgv+tuvs=}; .NET CLR 1.1.4322; .NET CLR 2.0.50727)";
                         string postData = "Response=" + JsonConvert.SerializeObject(objEDISPostResponse);
-                        ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "postData: " + postData.ToString());
-                        byte[] byteData = UTF8Encoding.UTF8.GetBytes(postData.ToString());
+                        ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "postData: " + postData);
+                        byte[] byteData = UTF8Encoding.UTF8.GetBytes(postData);
                         objRequest.ContentLength = byteData.Length;
                         objRequest.AllowAutoRedirect = true;
                         objRequest.KeepAlive = true;
                         using (Stream postStream = objRequest.GetRequestStream())
                         {
-                            postStream.Write(byteData, 0, (int)byteData.Length);
+                            postStream.Write(byteData, 0, byteData.Length);
                             postStream.Close();
                         }
                         using (HttpWebResponse objResponse = (HttpWebResponse)objRequest.GetResponse())
@@ -590,7 +590,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                                 if (buff.Length == 0) break;
 
                                 sHeader += Encoding.ASCII.GetString(buff);
-                                ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS Webhook response: " + Convert.ToString(sHeader));
+                                ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS Webhook response: " + sHeader);
                             }
                             sReader.Close();
                             objResponse.Close();
@@ -613,7 +613,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
                         form1.Method = !string.IsNullOrEmpty(ConfigurationManager.AppSettings["EDIS_REDIRECTION_URL_METHOD"]) ? ConfigurationManager.AppSettings["EDIS_REDIRECTION_URL_METHOD"] : "POST";
                         form1.Style.Add("display", "none");
                         strDirectURLparams = "true";
-                        ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS RESPONSE TO URL: " + strDatas.ToString());
+                        ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS RESPONSE TO URL: " + strDatas);
                     }
 
                 }
@@ -622,7 +622,7 @@ public partial class EDISGatewayResponse : FT.BasePageUI
         catch (Exception ex)
         {
             ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "EDIS Response Exceeption: " + ex.ToString());
-            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "Kindly check EDIS_POST_RESPONSE_URL in web.config file. " + ex.Message.ToString());
+            ErrorLog.WriteLog("EDISGatewayResponse.aspx", "PostEdisResponseOnWebhook", "Kindly check EDIS_POST_RESPONSE_URL in web.config file. " + ex.Message);
         }
        
     }
